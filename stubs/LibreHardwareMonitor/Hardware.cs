@@ -86,7 +86,7 @@ namespace LibreHardwareMonitor.Hardware
         private static readonly string[] Prefixes = { "temp", "fan", "in", "freq", "pwm" };
         private static readonly SensorType[] Types =
             { SensorType.Temperature, SensorType.Fan, SensorType.Voltage, SensorType.Clock, SensorType.Control };
-        private static readonly float[] Scales = { 1000, 1, 1000, 1e6f, 2.55f };
+        private static readonly float[] Scales = { 1000, 1, 1000, 1e6f, (float)Control.PwmPerPercent };
         private long busy, total;
 
         public Chip(string dir, string name, HardwareType type)
@@ -103,7 +103,7 @@ namespace LibreHardwareMonitor.Hardware
                 var n = m.Groups[2].Value;
                 var label = Text(Path.Combine(dir, Prefixes[i] + n + "_label"), Types[i] + " #" + n);
                 Sensors.Add(new Sensor(Identifier + "/" + Types[i].ToString().ToLowerInvariant() + "/" + n,
-                    label, Types[i], file, Scales[i]) { Control = i == 4 ? new Control(file) : null });
+                    label, Types[i], file, Scales[i]) { Control = Types[i] == SensorType.Control ? new Control(file) : null });
             }
             if (type == HardwareType.Cpu) Sensors.Add(new Sensor(Identifier + "/load/0", "CPU Total", SensorType.Load, null, 1));
         }
@@ -172,6 +172,7 @@ namespace LibreHardwareMonitor.Hardware
     /// <summary>A pwmN file: 0-255 on disk, percent here; pwmN_enable 1 is manual.</summary>
     internal class Control : IControl
     {
+        internal const double PwmPerPercent = 2.55;
         private readonly string pwm, pwmAtOpen, enableAtOpen;
 
         public Control(string pwm)
@@ -189,7 +190,7 @@ namespace LibreHardwareMonitor.Hardware
         public void SetSoftware(float value)
         {
             File.WriteAllText(pwm + "_enable", "1");
-            File.WriteAllText(pwm, ((int)Math.Round(value * 2.55)).ToString(CultureInfo.InvariantCulture));
+            File.WriteAllText(pwm, ((int)Math.Round(value * PwmPerPercent)).ToString(CultureInfo.InvariantCulture));
             ControlMode = ControlMode.Software;
             SoftwareValue = value;
         }
