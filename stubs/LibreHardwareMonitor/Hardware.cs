@@ -87,6 +87,7 @@ namespace LibreHardwareMonitor.Hardware
         private static readonly SensorType[] Types =
             { SensorType.Temperature, SensorType.Fan, SensorType.Voltage, SensorType.Clock, SensorType.Control };
         private static readonly float[] Scales = { 1000, 1, 1000, 1e6f, (float)Control.PwmPerPercent };
+        private static readonly Regex FileName = new Regex(@"^(" + string.Join("|", Prefixes) + @")(\d+)(_input)?$");
         private long busy, total;
 
         public Chip(string dir, string name, HardwareType type)
@@ -97,7 +98,7 @@ namespace LibreHardwareMonitor.Hardware
             if (dir == null) return;
             foreach (var file in Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal))
             {
-                var m = Regex.Match(Path.GetFileName(file), @"^(temp|fan|in|freq|pwm)(\d+)(_input)?$");
+                var m = FileName.Match(Path.GetFileName(file));
                 if (!m.Success || m.Groups[3].Success == (m.Groups[1].Value == "pwm")) continue;
                 var i = Array.IndexOf(Prefixes, m.Groups[1].Value);
                 var n = m.Groups[2].Value;
